@@ -1,0 +1,23 @@
+using Administration.Data.Models.Structure;
+
+namespace Administration.Data.Contracts;
+
+public interface IMyprogressUserDataService
+{
+    Task CreateGroup(Guid groupId, Guid organisationId, Group group, string tenantId);
+    Task UpdateGroup(Guid groupId, Guid organisationId, Group group, string tenantId);
+    /// <summary>
+    /// The new id and parent id are passed in, so the caller chooses them.
+    /// </summary>
+    Task CreateOrganisation(Guid guid, Guid parentId, Organisation model, string tenantId);
+    Task UpdateOrganisation(Guid guid, Organisation model, string tenantId);
+    Task CreateUser(User user, Guid userId, Guid organisationId, string userName, string email, string password, string roleName);
+    Task DeleteOrganisationGroup(Guid id, string tenantId);
+    Task DeleteUser(Guid id, string tenantId);
+    /// <summary>
+    /// Takes the original organisation alongside the new one, so both are known to the update.
+    /// </summary>
+    Task UpdateUser(User user, Guid id, Guid organisationId, string tenantId, Guid originalOrganisationId);
+    Task<bool> IsNominatedAssessor(Guid userId, string tenantId);
+    Task<bool> IsAssessor(Guid userId, string tenantId);
+}

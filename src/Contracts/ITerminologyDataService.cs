@@ -1,0 +1,14 @@
+using Administration.Data.Models;
+using Administration.Data.Models.Structure;
+
+namespace Administration.Data.Contracts;
+public interface ITerminologyDataService
+{
+    Task<Dictionary<string, TranslatedProperty>> GetCurrentTerminology(Guid organisationId);
+    Task<Terminology> GetTerminology(Guid organisationId);
+    Task<Terminology> UpdateTerminology(Guid organisationId, Terminology terminology);
+    /// <summary>
+    /// Changes one key for one language without sending a whole Terminology.
+    /// </summary>
+    Task UpdateSingleTerminology(Guid organisationId, string terminologyKey, string language, string terminologyValue);
+}
