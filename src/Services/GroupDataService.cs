@@ -5,7 +5,6 @@ using Administration.Data.Utility;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using synemex.myusers.Models;
-using nClam;
 using System.Text;
 using System.Security.Claims;
 using System.Text.Json;

@@ -1,0 +1,5 @@
+namespace Synemex.Tenant.Core.Models;
+
+public class LocalizationModel
+{
+}

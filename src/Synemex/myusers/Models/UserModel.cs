@@ -1,0 +1,5 @@
+namespace synemex.myusers.Models;
+
+public class UserModel
+{
+}

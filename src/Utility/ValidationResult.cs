@@ -1,0 +1,5 @@
+namespace Administration.Data.Utility;
+
+public class ValidationResult<T>
+{
+}
