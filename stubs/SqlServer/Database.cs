@@ -33,6 +33,7 @@ class Database
         _db.CreateFunction<object, object>("json_query", v => v is string s && s[0] != JsonMark ? JsonMark + s : v, true);
         _db.CreateFunction<object, object>("tobit", v => v is null or DBNull ? null : ToBit(v) ? 1L : 0L, true);
         _db.CreateFunction<object, object>("jbit", v => v is null or DBNull ? null : JsonMark + (ToBit(v) ? "true" : "false"), true);
+        _db.CreateFunction("jsonrow", (object[] args) => JsonMark + ((long)args[0] == 1 ? $"[{JsonObject(args)}]" : JsonObject(args)), true);
         _db.CreateAggregate("forjson", (Array: 0L, Json: (string)null),
             (acc, args) => ((long)args[0], acc.Json == null ? JsonObject(args) : acc.Json + "," + JsonObject(args)),
             acc => acc.Json == null ? null : JsonMark + (acc.Array == 1 ? $"[{acc.Json}]" : acc.Json), false);

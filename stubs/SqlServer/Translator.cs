@@ -134,8 +134,10 @@ class Translator : TSqlFragmentVisitor
             var tail = Emit(query.SelectElements[^1].LastTokenIndex + 1, end - 1, query);
             var columns = Columns(query);
             var wrapper = json.Options.Any(o => o.OptionKind == JsonForClauseOptions.WithoutArrayWrapper) ? 0 : 1;
+            // Without FROM there is one row, and an aggregate over outer columns would belong to the outer query.
+            var function = query.FromClause == null ? "jsonrow" : "forjson";
             string Aggregate(Func<int, string> value) =>
-                $"SELECT forjson({wrapper}{string.Concat(columns.Select((c, i) => $", '{c.Name.Replace("'", "''")}', {value(i)}"))}) AS {Quote(JsonColumn)}";
+                $"SELECT {function}({wrapper}{string.Concat(columns.Select((c, i) => $", '{c.Name.Replace("'", "''")}', {value(i)}"))}) AS {Quote(JsonColumn)}";
             var distinct = query.UniqueRowFilter == UniqueRowFilter.Distinct;
             if (!distinct && limit == "" && query.OrderByClause == null)
             {

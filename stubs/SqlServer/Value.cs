@@ -23,6 +23,10 @@ static class Value
                 var size = r.ReadUInt16();
                 r.ReadBytes(5);
                 return new Type(code, size);
+            case 0x63:
+                r.ReadInt32();
+                r.ReadBytes(5);
+                return new Type(code, 0);
             case 0xF3:
                 return new Type(code, 0);
             default:
@@ -35,6 +39,11 @@ static class Value
         if (type.Code == 0xF3)
         {
             return ReadTable(r);
+        }
+        if (type.Code == 0x63)
+        {
+            var length = r.ReadInt32();
+            return length == -1 ? null : Encoding.Unicode.GetString(r.ReadBytes(length));
         }
         if (type.Code is 0xE7 or 0xA7)
         {
