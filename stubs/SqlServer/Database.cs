@@ -56,7 +56,6 @@ class Database
             {
                 string s when s.Length > 0 && s[0] == JsonMark => s[1..],
                 long or double => Convert.ToString(value, CultureInfo.InvariantCulture),
-                byte[] bytes => JsonSerializer.Serialize(Convert.ToBase64String(bytes)),
                 _ => JsonSerializer.Serialize(value.ToString())
             });
         }
@@ -75,7 +74,7 @@ class Database
 
     public static bool ToBit(object value) => value switch
     {
-        long or double or bool => Convert.ToDouble(value) != 0,
+        long or double => Convert.ToDouble(value) != 0,
         string s when s.Equals("true", StringComparison.OrdinalIgnoreCase) => true,
         string s when s.Equals("false", StringComparison.OrdinalIgnoreCase) => false,
         string s when double.TryParse(s, CultureInfo.InvariantCulture, out var number) => number != 0,
@@ -233,6 +232,6 @@ class Database
         {
             return "nvarchar";
         }
-        return values.FirstOrDefault(v => v is not DBNull) switch { long => "bigint", double => "float", _ => "nvarchar" };
+        return values.FirstOrDefault(v => v is not DBNull) is long ? "bigint" : "nvarchar";
     }
 }

@@ -17,9 +17,9 @@ static class Value
         var code = r.ReadByte();
         switch (code)
         {
-            case 0x26 or 0x68 or 0x24 or 0x6D or 0x2A:
+            case 0x26 or 0x68 or 0x24 or 0x2A:
                 return new Type(code, r.ReadByte());
-            case 0xE7 or 0xA7:
+            case 0xE7:
                 var size = r.ReadUInt16();
                 r.ReadBytes(5);
                 return new Type(code, size);
@@ -45,10 +45,10 @@ static class Value
             var length = r.ReadInt32();
             return length == -1 ? null : Encoding.Unicode.GetString(r.ReadBytes(length));
         }
-        if (type.Code is 0xE7 or 0xA7)
+        if (type.Code == 0xE7)
         {
             var text = type.Size == 0xFFFF ? ReadPlp(r) : r.ReadUInt16() is var n && n == 0xFFFF ? null : r.ReadBytes(n);
-            return text == null ? null : (type.Code == 0xE7 ? Encoding.Unicode : Encoding.Latin1).GetString(text);
+            return text == null ? null : Encoding.Unicode.GetString(text);
         }
         var b = r.ReadBytes(r.ReadByte());
         return b.Length == 0 ? null : type.Code switch
@@ -56,7 +56,6 @@ static class Value
             0x26 => b.Length switch { 1 => b[0], 2 => BitConverter.ToInt16(b), 4 => BitConverter.ToInt32(b), _ => BitConverter.ToInt64(b) },
             0x68 => b[0] != 0,
             0x24 => new Guid(b),
-            0x6D => b.Length == 4 ? BitConverter.ToSingle(b) : BitConverter.ToDouble(b),
             _ => new DateTime(ReadInt(b, 0, b.Length - 3) * (long)Math.Pow(10, 7 - type.Size) + ReadInt(b, b.Length - 3, 3) * TimeSpan.TicksPerDay)
         };
     }
@@ -120,7 +119,6 @@ static class Value
             case "bit": w.Write([0x68, 1]); break;
             case "int": w.Write([0x26, 4]); break;
             case "bigint": w.Write([0x26, 8]); break;
-            case "float": w.Write([0x6D, 8]); break;
             case "datetime2": w.Write([0x2A, 7]); break;
             default:
                 w.Write([0xE7, 0xFF, 0xFF]);
@@ -150,7 +148,6 @@ static class Value
             "bit" => [(byte)(Database.ToBit(value) ? 1 : 0)],
             "int" => BitConverter.GetBytes(Convert.ToInt32(value, CultureInfo.InvariantCulture)),
             "bigint" => BitConverter.GetBytes(Convert.ToInt64(value, CultureInfo.InvariantCulture)),
-            "float" => BitConverter.GetBytes(Convert.ToDouble(value, CultureInfo.InvariantCulture)),
             "datetime2" => DateTime2(DateTime.Parse(value.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)),
             _ => null
         };

@@ -145,7 +145,7 @@ public class GroupDataServiceTests : IClassFixture<Backend>
     public async Task GetGroupsByTenantId_ListsTheTenantsGroups()
     {
         var t = await _backend.NewTenant();
-        await _backend.NewTenant().ContinueWith(o => _backend.CreateGroup(o.Result, "Other", "other")).Unwrap();
+        await _backend.CreateGroup(await _backend.NewTenant(), "Other", "other");
         var maths = await _backend.CreateGroup(t, "Maths", "maths");
         await _backend.CreateGroup(t, "Art", "art");
         await _backend.AddMember(t, maths.GroupId, t.Ada);
