@@ -30,14 +30,16 @@ class Database
         _db.CreateFunction("sysutcdatetime", Now, false);
         _db.CreateFunction("getutcdate", Now, false);
         _db.CreateFunction<string, string, string>("json_value", JsonValue, true);
-        _db.CreateFunction<object, object>("json_query", v => v is string s && s[0] != JsonMark ? JsonMark + s : v, true);
+        _db.CreateFunction<object, object>("json_query", v => v is string { Length: > 0 } s && s[0] != JsonMark ? JsonMark + s : v, true);
         _db.CreateFunction<object, object>("tobit", v => v is null or DBNull ? null : ToBit(v) ? 1L : 0L, true);
         _db.CreateFunction<object, object>("jbit", v => v is null or DBNull ? null : JsonMark + (ToBit(v) ? "true" : "false"), true);
-        _db.CreateFunction("jsonrow", (object[] args) => JsonMark + ((long)args[0] == 1 ? $"[{JsonObject(args)}]" : JsonObject(args)), true);
+        _db.CreateFunction("jsonrow", (object[] args) => Wrap((long)args[0], JsonObject(args)), true);
         _db.CreateAggregate("forjson", (Array: 0L, Json: (string)null),
             (acc, args) => ((long)args[0], acc.Json == null ? JsonObject(args) : acc.Json + "," + JsonObject(args)),
-            acc => acc.Json == null ? null : JsonMark + (acc.Array == 1 ? $"[{acc.Json}]" : acc.Json), false);
+            acc => acc.Json == null ? null : Wrap(acc.Array, acc.Json), false);
     }
+
+    static string Wrap(long array, string json) => JsonMark + (array == 1 ? $"[{json}]" : json);
 
     static string Now() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture);
 
