@@ -41,7 +41,9 @@ class Database
 
     static string Wrap(long array, string json) => JsonMark + (array == 1 ? $"[{json}]" : json);
 
-    static string Now() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture);
+    const string DateFormat = "yyyy-MM-ddTHH:mm:ss.fffffff";
+
+    static string Now() => DateTime.UtcNow.ToString(DateFormat, CultureInfo.InvariantCulture);
 
     /// <summary>One row as FOR JSON writes it: NULLs left out, numbers as numbers, marked JSON as it is.</summary>
     static string JsonObject(object[] args)
@@ -168,7 +170,8 @@ class Database
                     var casts = query.SelectElements.Select(e => (e as SelectScalarExpression)?.Expression is CastCall cast ? Translator.TypeName(cast.DataType) : null);
                     var result = Run(Translator.ToSqlite(_db, select), variables, query.SelectElements.All(e => e is SelectScalarExpression) ? casts.ToArray() : null);
                     // FOR JSON over no rows gives no row.
-                    results.Add(query.ForClause is JsonForClause ? result with { Rows = result.Rows.Where(r => r[0] is not DBNull).ToList() } : result);
+                    var rows = query.ForClause is JsonForClause ? result.Rows.Where(r => r[0] is not DBNull).ToList() : result.Rows;
+                    results.Add(result with { Rows = rows, Count = rows.Count });
                     break;
                 case InsertStatement or UpdateStatement or DeleteStatement or CreateTableStatement or CreateViewStatement:
                     results.Add(Run(Translator.ToSqlite(_db, statement), variables));
@@ -196,7 +199,7 @@ class Database
                 null => DBNull.Value,
                 Guid guid => guid.ToString().ToUpperInvariant(),
                 bool bit => bit ? 1L : 0L,
-                DateTime date => date.ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture),
+                DateTime date => date.ToString(DateFormat, CultureInfo.InvariantCulture),
                 _ => value
             });
         }
