@@ -174,8 +174,8 @@ namespace Administration.Data.Services
 		INNER JOIN Organisations o on o.OrganisationId = gpList.OrganisationId
         WHERE gpList.TenantId = @tenantid
         ORDER BY Name
-        OFFSET (0)*10 ROWS
-        FETCH NEXT 10 ROWS ONLY
+        OFFSET (@pageNumber)*@pageSize ROWS
+        FETCH NEXT @pageSize ROWS ONLY
         FOR JSON PATH
 ";
 
@@ -462,10 +462,16 @@ where [Reference] = @GroupReference
             // delete in myProgress
             try
             {
-                // Both downstream deletes share one try block, so if the myprogress delete throws,
-                // the reporting delete is skipped.
+                // Each downstream delete has its own try block, so a myprogress failure does not
+                // skip the reporting delete.
                 await _myprogressUserDataService.DeleteOrganisationGroup(id, tenantId);
+            }
+            catch
+            {
+            }
 
+            try
+            {
                 //delete in bi table
                 await _repoReportingDataService.DeleteGroup(id, tenantId);
             }

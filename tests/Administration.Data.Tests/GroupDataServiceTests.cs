@@ -90,7 +90,7 @@ public class GroupDataServiceTests : IClassFixture<Backend>
     }
 
     [Fact]
-    public async Task DownstreamFailure_IsSwallowedAndSkipsTheReportingDelete()
+    public async Task DownstreamFailure_IsSwallowedAndTheReportingDeleteStillRuns()
     {
         var t = await _backend.NewTenant();
         var groups = _backend.Wire(new MyprogressUserDataService(new Administration.Data.Providers.ConnectionProvider(_backend.ConnectionString("Empty"))));
@@ -101,7 +101,7 @@ public class GroupDataServiceTests : IClassFixture<Backend>
 
         await groups.DeleteGroup(group.GroupId, t.Tid);
         Assert.Equal(Guid.Empty, (await groups.GetGroupById(group.GroupId)).GroupId);
-        Assert.Equal("Maths", await Backend.StoredName(_backend.Reporting, group.GroupId));
+        Assert.Null(await Backend.StoredName(_backend.Reporting, group.GroupId));
     }
 
     [Fact]
@@ -157,7 +157,7 @@ public class GroupDataServiceTests : IClassFixture<Backend>
     }
 
     [Fact]
-    public async Task GetGroupsByTenantIdPaginated_ReturnsTheFirstTenByName()
+    public async Task GetGroupsByTenantIdPaginated_ReturnsTheRequestedPageByName()
     {
         var t = await _backend.NewTenant();
         for (var i = 10; i >= 0; i--)
@@ -165,10 +165,12 @@ public class GroupDataServiceTests : IClassFixture<Backend>
             await _backend.CreateGroup(t, $"Group {i:D2}", $"g{i}", $"S{i}");
         }
 
-        var page = await _groups.GetGroupsByTenantIdPaginated(t.Tid, 2, 10);
+        var page = await _groups.GetGroupsByTenantIdPaginated(t.Tid, 0, 10);
+        var third = await _groups.GetGroupsByTenantIdPaginated(t.Tid, 2, 4);
 
         Assert.Equal(Enumerable.Range(0, 10).Select(i => $"Group {i:D2}"), page.Select(g => g.GroupName));
         Assert.Equal((t.Key + "S0", "Class", t.School, ""), (page[0].GroupId1, page[0].GroupType, page[0].ParentId, page[0].SubgroupType));
+        Assert.Equal(new[] { "Group 08", "Group 09", "Group 10" }, third.Select(g => g.GroupName));
     }
 
     [Fact]
