@@ -324,17 +324,15 @@ where [Reference] = @GroupReference
         {
             // When no group matches, the result is null. When several rows match through SystemId
             // or Reference, the scalar takes the first row returned.
-            var quertResult = await _connectionProvider.ExecuteScalarAsync<Guid?>(GroupDataService.GetGroupIdByReference, new SqlParameter("groupReference", reference));
-            return quertResult;
+            return await _connectionProvider.ExecuteScalarAsync<Guid?>(GroupDataService.GetGroupIdByReference, new SqlParameter("groupReference", reference));
         }
 
         public async Task<GroupModel> GetGroupByReferenceInHierarchyAsync(string reference, string topLevelOrgId)
         {
             try
             {
-                var dataResult = await _connectionProvider.ExecuteListQueryAsync<GroupModel>(GroupDataService.GetGroupByReferenceInHierarchy, new[] { new SqlParameter("groupReference", reference), new SqlParameter("tenantId", topLevelOrgId) }, default(int?));
-                var result = dataResult.FirstOrDefault();
-                return result;
+                var dataResult = await _connectionProvider.ExecuteListQueryAsync<GroupModel>(GroupDataService.GetGroupByReferenceInHierarchy, new[] { new SqlParameter("groupReference", reference), new SqlParameter("tenantId", topLevelOrgId) });
+                return dataResult.FirstOrDefault();
             }
             catch (Exception ex)
             {
@@ -636,7 +634,7 @@ where [Reference] = @GroupReference
 
                 // Each batch runs as a separate query, and the results are appended in batch
                 // order.
-                var dataResultBatch = await _connectionProvider.ExecuteListQueryAsync<DTO.UserInGroup>(sql.ToString(), parameters.ToArray());
+                var dataResultBatch = await _connectionProvider.ExecuteListQueryAsync<DTO.UserInGroup>(sql, parameters.ToArray());
                 // DISTINCT applies only within a single batch, so a membership row that matches
                 // references in two different batches can appear more than once in the combined
                 // result.
